@@ -49,7 +49,7 @@ namespace TelreNex
             try
             {
                 // find the device
-                TortaRoDevice device = DeviceFinder.FindDevice(pReport: null, log);
+                TortaRoDevice device = DeviceFinder.FindDevice(progress: null, log);
                 action.Invoke(device);
             }
             catch (Exception ex)
@@ -65,7 +65,7 @@ namespace TelreNex
             try
             {
                 // find the device
-                TortaRoDevice device = DeviceFinder.FindDevice(pReport: null, sb);
+                TortaRoDevice device = DeviceFinder.FindDevice(progress: null, sb);
 
                 await action.Invoke(device);
             }
@@ -149,29 +149,29 @@ namespace TelreNex
             // Each upgrade lambda runs against the device found again at click time, not against
             // tortaRoDevice.
             _stmAppPanel = AddPanel("Main Processor Application",
-                          device => device.Reprogram(ProgrammingTarget.MainApplication, this.BarProgress(), CancellationToken.None));
+                          device => device.Reprogram(ProgrammingTarget.STMApp, this.BarProgress(), CancellationToken.None));
 
             // The bootloader panel is only added if Ctrl and Alt are held down when the version
             // check runs.
             if (Control.ModifierKeys.HasFlag(Keys.Control) && Control.ModifierKeys.HasFlag(Keys.Alt))
             {
                 _stmBootPanel = AddPanel("Main Processor Bootloader",
-                                         device => device.Reprogram(ProgrammingTarget.MainBootloader, this.BarProgress(), CancellationToken.None));
+                                         device => device.Reprogram(ProgrammingTarget.STMBootloader, this.BarProgress(), CancellationToken.None));
             }
 
             if (tortaRoDevice is MasterCueV7 mcv7)
             {
                 _lcdDisplayPanel = AddPanel("LCD Display",
-                                            device => device.Reprogram(ProgrammingTarget.LcdDisplay, this.BarProgress(), CancellationToken.None));
+                                            device => device.Reprogram(ProgrammingTarget.NextionDisplay, this.BarProgress(), CancellationToken.None));
             }
 
             if (tortaRoDevice is Microcue3)
             {
                 _usb2Panel = AddPanel("USB2 Processor",
-                                     device => device.Reprogram(ProgrammingTarget.Usb2, this.BarProgress(), CancellationToken.None));
+                                     device => device.Reprogram(ProgrammingTarget.USB2Pic, this.BarProgress(), CancellationToken.None));
 
                 _usb3Panel = AddPanel("USB3 Processor",
-                                      device => device.Reprogram(ProgrammingTarget.Usb3, this.BarProgress(), CancellationToken.None));
+                                      device => device.Reprogram(ProgrammingTarget.USB3Pic, this.BarProgress(), CancellationToken.None));
             }
         }
 
@@ -215,7 +215,7 @@ namespace TelreNex
             {
                 // find the device
                 StringBuilder log = new StringBuilder();
-                TortaRoDevice device = DeviceFinder.FindDevice(pReport: null, log);
+                TortaRoDevice device = DeviceFinder.FindDevice(progress: null, log);
                 upgradeAction.Invoke(device);
                 
             };
@@ -223,7 +223,7 @@ namespace TelreNex
             panel.FactoryReset += (sender, args) =>
             {
                 StringBuilder log = new StringBuilder();
-                TortaRoDevice device = DeviceFinder.FindDevice(pReport: null, log);
+                TortaRoDevice device = DeviceFinder.FindDevice(progress: null, log);
                 device.FactoryReset();
             };
 
@@ -276,13 +276,13 @@ namespace TelreNex
 
         private void traceButton_Click(object sender, EventArgs e)
         {
-            new TraceForm().Show(this);
+            new NextionForm().Show(this);
         }
 
         private async void displayButton_Click(object sender, EventArgs e)
         {
             StringBuilder sb = new();
-            TortaRoDevice dev = DeviceFinder.FindDevice(pReport: null, sb);
+            TortaRoDevice dev = DeviceFinder.FindDevice(progress: null, sb);
 
             if (dev is not MasterCueV7)
             {
@@ -290,7 +290,7 @@ namespace TelreNex
                 return;
             }
 
-            var _deviceInterface = dev.CreateInterface(pReport: new Progress<ProgressReport>());
+            var _deviceInterface = dev.CreateInterface(progress: new Progress<ProgressReport>());
 
             OpenFileDialog ofd = new OpenFileDialog();
             ofd.Filter = "TFT Files (*.tft)|*.tft|All Files (*.*)|*.*";
@@ -300,7 +300,7 @@ namespace TelreNex
             {
                 // Kept in a field so closing the form can cancel display programming.
                 _cts = new CancellationTokenSource();
-                var t = new NextionDisplay(_deviceInterface).Reprogram(ofd.FileName, pReport: this.BarProgress(), _cts.Token);
+                var t = new NextionDisplay(_deviceInterface).Reprogram(ofd.FileName, progress: this.BarProgress(), _cts.Token);
                 await t;
                 // The unit is rebooted only after the display transfer has completed.
                 _deviceInterface.Reboot();

@@ -27,6 +27,11 @@ public class NullDevice : TortaRoDevice
             return Task.FromResult(0);
         }
 
+        public override Task Reprogram(ProgrammingTarget target, IProgress<ProgressReport> barProgress, CancellationToken ct)
+        {
+            return Task.FromResult(0);
+        }
+
         public override VersionInfo ReadVersions()
         {
             return new VersionInfo();

@@ -39,4 +39,30 @@ namespace TelreNex.USB
         public UInt16 NumberFeatureValueCaps;
         public UInt16 NumberFeatureDataIndices;
     };
+    public struct SP_DEVICE_INTERFACE_DATA
+    {
+        public UInt32 cbSize;
+        public Guid InterfaceClassGuid;
+        public UInt32 Flags;
+        public IntPtr Reserved;
+    }
+
+    public struct SP_DEVINFO_DATA
+    {
+        public UInt32 cbSize;
+        public Guid ClassGuid;
+        public UInt32 DevInst;
+        public IntPtr Reserved;
+    }
+
+    /// <summary>
+    /// cbSize is the fixed part only (see HidHelpers); the path follows it in the same buffer.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+    public struct SP_DEVICE_INTERFACE_DETAIL_DATA
+    {
+        public UInt32 cbSize;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+        public string DevicePath;
+    }
 }

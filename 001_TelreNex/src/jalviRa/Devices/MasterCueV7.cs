@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using jalviRa.Properties;
+using jalviRa;
 using TelreNex;
 using TelreNex.USB;
 using TelreNex.Utils;
@@ -200,7 +200,7 @@ public class MasterCueV7 : TortaRoDevice
                 using (var ifc = CreateInterface(listProgress, new()))
                 {
                     var nd = new NextionDisplay(ifc);
-                    await nd.Reprogram(hexImage: null, listProgress, ct);
+                    await nd.Reprogram(imageBytes: null, listProgress, ct);
                     ifc.Reboot();
                 }
 

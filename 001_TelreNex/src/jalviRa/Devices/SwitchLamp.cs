@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using jalviRa.Properties;
+using jalviRa;
 using TelreNex;
 using TelreNex.USB;
 
