@@ -223,7 +223,7 @@ namespace TelreNex
 
         private async Task<uint> FetchNewSerialFromServer()
         {
-            var baseUrl = "https://production.example/Production/";
+            var baseUrl = Environment.GetEnvironmentVariable("TELRENEX_PRODUCTION_URL") ?? "https://production.example/Production/";
             using (var client = new HttpClient())
             {
                 // The body is "id,name"; for an i2Rf this is 28679,i2Rf.
