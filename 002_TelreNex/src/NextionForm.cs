@@ -11,6 +11,7 @@ public partial class NextionForm : System.Windows.Forms.Form
 {
     readonly TelreNex.USB.TortaRoBootloaderInterface _ifc;
     CancellationTokenSource _cts = new CancellationTokenSource();
+    readonly CancellationTokenSource _traceCts = new CancellationTokenSource();
     Task? _reprogramTask = null;
 
     public NextionForm()
@@ -19,6 +20,12 @@ public partial class NextionForm : System.Windows.Forms.Form
         // The device is searched for when the form is built, with no progress reporter.
         var ifc = DeviceFinder.FindDevice(null, new StringBuilder());
         _ifc = ifc.CreateInterface(new Progress<ProgressReport>());
+    }
+
+    protected override void OnLoad(EventArgs e)
+    {
+        base.OnLoad(e);
+        Task.Run(() => FetchTrace(_traceCts.Token));
     }
 
     /// <summary>
@@ -97,6 +104,7 @@ public partial class NextionForm : System.Windows.Forms.Form
 
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
+        _traceCts.Cancel();
         _ifc.Dispose();
         _cts.Cancel();
         // Waits at most one second. A faulted or cancelled task makes Wait throw an

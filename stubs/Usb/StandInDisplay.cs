@@ -4,7 +4,7 @@ using System.Text;
 
 namespace jalviRa.USB;
 
-public class StandInDisplay(string model)
+public class StandInDisplay(string model, Action<string> trace)
 {
     private const int PageLength = 4096;
     private readonly List<byte> _command = new List<byte>();
@@ -51,8 +51,11 @@ public class StandInDisplay(string model)
             _upload[_uploaded++] = b;
             if (_uploaded == _upload.Length)
             {
+                // The display restarts on its new image, at its power-up rate.
                 Image = _upload;
                 _upload = null;
+                BaudRate = 9600;
+                trace($"Display took an image of {Image.Length} bytes");
                 _output.Enqueue(0x05);
             }
             else if (_uploaded % PageLength == 0)
@@ -74,6 +77,8 @@ public class StandInDisplay(string model)
 
     private void Execute(string command)
     {
+        if (command.Length > 0)
+            trace($"Display: {command}");
         if (command == "connect")
         {
             Send($"comok 1,30614-0,{model}_011R,52,61488,D264B8204F0E1828,16777216");

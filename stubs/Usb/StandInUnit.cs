@@ -43,7 +43,7 @@ public class StandInUnit
         foreach (var pic in pics)
             _pics[pic] = new StandInPic();
         if (productId == 0x7008)
-            Display = new StandInDisplay(Environment.GetEnvironmentVariable("STANDIN_DISPLAY_MODEL") ?? "NX4832T035");
+            Display = new StandInDisplay(Environment.GetEnvironmentVariable("STANDIN_DISPLAY_MODEL") ?? "NX4832T035", AddTrace);
         FactoryParameters();
     }
 

@@ -167,8 +167,9 @@ public class DeviceTests
 
         await new NextionDisplay(itf).Reprogram(imageBytes: null, new ProgressLog(), CancellationToken.None);
 
-        Assert.Equal(115200, unit.Display!.BaudRate);
-        Assert.Equal(v2 ? Resources.MasterCueV7DisplayV2 : Resources.MasterCueV7Display, unit.Display.Image);
+        Assert.Contains("Display: bauds=115200", unit.Trace);
+        Assert.Contains("Display: whmi-wri 6000,115200,res0", unit.Trace);
+        Assert.Equal(v2 ? Resources.MasterCueV7DisplayV2 : Resources.MasterCueV7Display, unit.Display!.Image);
         Assert.Equal(105, itf.ReadStmVersion().DisplayVersion);
     }
 

@@ -31,6 +31,7 @@ namespace TelreNex.USB
         private readonly ushort _deviceId;
         protected readonly IProgress<ProgressReport>? _progress;
         private readonly StringBuilder _diagnostics;
+        private readonly object _exchangeLock = new object();
 
         public UsbBootloaderInterface(ushort deviceId, IProgress<ProgressReport>? progress, StringBuilder diagnostics)
         {
@@ -75,7 +76,9 @@ namespace TelreNex.USB
             {
                 try
                 {
-                    return SendAcknowledgedPacketInternal(packetData);
+                    // One exchange at a time, since a reply goes to whichever read is pending.
+                    lock (_exchangeLock)
+                        return SendAcknowledgedPacketInternal(packetData);
                 }
                 catch (Exception ex)
                 {
