@@ -14,6 +14,7 @@ public partial class NetDiagnoserForm : Form
     private readonly NetDiagnostics _diagnostics = new NetDiagnostics();
     private readonly CancellationTokenSource _cts = new CancellationTokenSource();
     private ILogger? _previousLogger;
+    private uint? _shownSerial;
 
     public NetDiagnoserForm()
     {
@@ -72,7 +73,7 @@ public partial class NetDiagnoserForm : Form
         }
         devicesList.EndUpdate();
 
-        foreach (var cueSet in _diagnostics.ExtractCueSets(devices.Count))
+        foreach (var cueSet in _diagnostics.ExtractCueSets(devices.Count).Where(cueSet => cueSet.Cues.Count > 0))
         {
             cueSetsList.Items.Insert(0, new ListViewItem([
                 cueSet.HandsetSerial, cueSet.CueType, cueSet.RingCounter, cueSet.Cues.Count.ToString(),
@@ -88,8 +89,10 @@ public partial class NetDiagnoserForm : Form
     {
         var device = SelectedDevice;
         unicastCheckBox.Enabled = setAddressButton.Enabled = device is not null;
-        if (device is null)
+        // The list is rebuilt on every refresh; what the user entered stays while the selection does.
+        if (device is null || device.Serial == _shownSerial)
             return;
+        _shownSerial = device.Serial;
         unicastCheckBox.Checked = _diagnostics.DeviceIsUnicast(device);
         shortAddress.Value = Math.Max(shortAddress.Minimum, Math.Min(shortAddress.Maximum, device.ShortAddress));
     }

@@ -91,12 +91,12 @@ public class TortaRoReceiver
         // be grouped.
         if (device == null)
         {
-            cue = new Cue(DateTime.UtcNow, 0, handsetSerial, counter, rssi, cueType, encryptionKeyId);
+            cue = new Cue(DateTime.UtcNow, 0, handsetSerial, (byte)encryptionKeyId, rssi, cueType, counter);
             Log.Error("{Address:000}: Cue from unknown device address {Cue}", hdr.SourceAddress, cue);
         }
         else
         {
-            cue = new Cue(DateTime.UtcNow, device.Serial, handsetSerial, counter, rssi, cueType, encryptionKeyId);
+            cue = new Cue(DateTime.UtcNow, device.Serial, handsetSerial, (byte)encryptionKeyId, rssi, cueType, counter);
             device.LastCue = cue;
             device.Rssi = rssi;
 
