@@ -54,8 +54,6 @@ public class StandInUnit
     public int ApplicationVersion => FindVersion(_bootloaderLength, FlashSize);
     public int BootloaderVersion => FindVersion(0, _bootloaderLength);
     public ulong Serial => BitConverter.ToUInt64(_serial, 0);
-    public byte[] Parameter(byte tlvType) => _parameters[tlvType];
-    public int PicVersion(byte pic) => _pics[pic].ConfigWord(0);
 
     /// <summary>
     /// The trace so far that has not been read by 'D'.
@@ -249,8 +247,6 @@ public class StandInPic
     private readonly ushort[] _config = Enumerable.Repeat((ushort)0x3FFF, 16).ToArray();
     private readonly Dictionary<int, ushort> _latches = new Dictionary<int, ushort>();
     private int _address;
-
-    public int ConfigWord(int index) => _config[index];
 
     private static void Erase(ushort[] words)
     {
