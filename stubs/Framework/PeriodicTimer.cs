@@ -2,10 +2,9 @@
 // whose ticks are awaited one at a time, on a fixed schedule from its creation.
 namespace System.Threading;
 
-public sealed class PeriodicTimer : IDisposable
+public sealed class PeriodicTimer
 {
     private readonly TimeSpan _period;
-    private readonly CancellationTokenSource _disposed = new CancellationTokenSource();
     private DateTime _nextTickAt;
 
     public PeriodicTimer(TimeSpan period)
@@ -15,30 +14,15 @@ public sealed class PeriodicTimer : IDisposable
     }
 
     /// <summary>
-    /// True at the next tick; false once the timer is disposed. Ticks missed while the caller was
-    /// busy come at once, one per call, as with the framework's timer.
+    /// True at the next tick. Ticks missed while the caller was busy come at once, one per call, as
+    /// with the framework's timer.
     /// </summary>
     public async Task<bool> WaitForNextTickAsync(CancellationToken cancellationToken = default)
     {
-        using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _disposed.Token);
         var wait = _nextTickAt - DateTime.UtcNow;
-        try
-        {
-            if (wait > TimeSpan.Zero)
-                await Task.Delay(wait, linked.Token);
-        }
-        catch (OperationCanceledException) when (_disposed.IsCancellationRequested && !cancellationToken.IsCancellationRequested)
-        {
-            return false;
-        }
-        if (_disposed.IsCancellationRequested)
-            return false;
+        if (wait > TimeSpan.Zero)
+            await Task.Delay(wait, cancellationToken);
         _nextTickAt += _period;
         return true;
-    }
-
-    public void Dispose()
-    {
-        _disposed.Cancel();
     }
 }
