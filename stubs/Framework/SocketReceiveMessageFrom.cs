@@ -3,7 +3,6 @@
 // SocketTaskExtensions; Mono throws NotImplementedException from every ReceiveMessageFrom, so there
 // the datagram, its sender and its destination address (IP_PKTINFO) are read with libc recvmsg.
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 

@@ -1,6 +1,5 @@
 // Part of the USB stand-in (see HidApi.cs here): the one USB socket of the simulated machine, the
 // handles opened on the unit in it, and their overlapped reads and writes.
-using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 
 namespace jalviRa.USB;

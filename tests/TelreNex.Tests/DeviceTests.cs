@@ -1,7 +1,6 @@
 using System.Net;
 using System.Text;
 using jalviRa;
-using jalviRa.Configuration;
 using jalviRa.Devices;
 using jalviRa.USB;
 using TelreNex.USB;
