@@ -3,7 +3,8 @@ using System;
 namespace TelreNex.USB
 {
     /// <summary>
-    /// Thrown when a programmed word reads back different from what was written.
+    /// Thrown when a PIC reports an unexpected part ID, or a programmed word reads back different
+    /// from what was written.
     /// </summary>
     public class ProgrammingException : Exception
     {

@@ -410,11 +410,11 @@ namespace TelreNex.USB
             ReportStatus($"Entering programming mode {pic}");
             var entered = RunPicCommand('P', new [] { (byte)pic });
             ReportStatus($"Detected part ID {entered.Result:X4}");
-            // Any other part ID ends programming quietly without erasing and without
-            // disconnecting.
+            // Any other part ID leaves programming mode and fails without erasing.
             if (entered.Result != 0x3020)
             {
-                return;
+                Disconnect();
+                throw new ProgrammingException($"Unexpected part ID {entered.Result:X4} on {pic}");
             }
             EraseAll();
             ReportStatus("Erased");
