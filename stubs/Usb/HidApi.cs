@@ -18,6 +18,8 @@ namespace jalviRa.USB
         private const int ERROR_INVALID_HANDLE = 6;
         private const int ERROR_FILE_NOT_FOUND = 2;
         private const int ERROR_DEVICE_NOT_CONNECTED = 1167;
+        private const int ERROR_NOT_FOUND = 1168;
+        private const int ERROR_OPERATION_ABORTED = 995;
 
         private static readonly Guid _hidGuid = new Guid("4d1e55b2-f16f-11cf-88cb-001111000030");
         private static readonly MethodInfo? _setLastWin32Error =
@@ -117,6 +119,27 @@ namespace jalviRa.USB
                 return false;
             StandInUsb.Signal(overlapped.EventHandle);
             return true;
+        }
+
+        public static bool CancelIoEx(SafeFileHandle file, ref NativeOverlapped overlapped)
+        {
+            if (StandInUsb.Cancel(file, overlapped.EventHandle))
+                return true;
+            SetLastError(ERROR_NOT_FOUND);
+            return false;
+        }
+
+        /// <summary>
+        /// Always waits, as its callers ask; an aborted read fails with ERROR_OPERATION_ABORTED.
+        /// </summary>
+        public static bool GetOverlappedResult(SafeFileHandle file, ref NativeOverlapped overlapped, out int numberOfBytesTransferred,
+            bool wait)
+        {
+            var completed = StandInUsb.WaitForCompletion(overlapped.EventHandle);
+            numberOfBytesTransferred = completed ? 65 : 0;
+            if (!completed)
+                SetLastError(ERROR_OPERATION_ABORTED);
+            return completed;
         }
     }
 }

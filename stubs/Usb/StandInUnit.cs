@@ -56,6 +56,11 @@ public class StandInUnit
     public ulong Serial => BitConverter.ToUInt64(_serial, 0);
 
     /// <summary>
+    /// How many of the next requests the unit takes without answering, as a unit that hangs.
+    /// </summary>
+    public int RequestsToIgnore { get; set; }
+
+    /// <summary>
     /// The trace so far that has not been read by 'D'.
     /// </summary>
     public string Trace

@@ -11,6 +11,7 @@ public static class StandInUsb
 
     private static readonly object _lock = new object();
     private static readonly Dictionary<IntPtr, OpenHandle> _handles = new Dictionary<IntPtr, OpenHandle>();
+    private static readonly HashSet<IntPtr> _abortedEvents = new HashSet<IntPtr>();
     private static int _nextHandle = 0x5100;
 
     private class OpenHandle(StandInUnit unit)
@@ -106,6 +107,11 @@ public static class StandInUsb
             var error = Find(file, out var open);
             if (error != 0)
                 return error;
+            if (open!.Unit.RequestsToIgnore > 0)
+            {
+                open.Unit.RequestsToIgnore--;
+                return 0;
+            }
             var request = new byte[64];
             Array.Copy(buffer, 1, request, 0, Math.Min(64, length - 1));
             var report = new byte[65];
@@ -120,6 +126,36 @@ public static class StandInUsb
             Signal(readEvent);
             return 0;
         }
+    }
+
+    /// <summary>
+    /// Aborts the handle's pending read that signals the given event; false when there is none.
+    /// </summary>
+    internal static bool Cancel(SafeFileHandle file, IntPtr completionEvent)
+    {
+        lock (_lock)
+        {
+            Find(file, out var open);
+            var reads = open?.PendingReads.ToList() ?? [];
+            if (!reads.Any(read => read.Event == completionEvent))
+                return false;
+            open!.PendingReads.Clear();
+            foreach (var read in reads.Where(read => read.Event != completionEvent))
+                open.PendingReads.Enqueue(read);
+            _abortedEvents.Add(completionEvent);
+        }
+        Signal(completionEvent);
+        return true;
+    }
+
+    /// <summary>
+    /// Waits for the operation's event; false when Cancel aborted it.
+    /// </summary>
+    internal static bool WaitForCompletion(IntPtr completionEvent)
+    {
+        new EventWaitHandle(false, EventResetMode.ManualReset) { SafeWaitHandle = new SafeWaitHandle(completionEvent, false) }.WaitOne();
+        lock (_lock)
+            return !_abortedEvents.Remove(completionEvent);
     }
 
     internal static void Signal(IntPtr completionEvent)

@@ -107,6 +107,7 @@ namespace TelreNex.USB
             // the driver writes into them after ReadFile returns.
             var packetHandle = GCHandle.Alloc(receivedPacket, GCHandleType.Pinned);
             var overlappedHandle = GCHandle.Alloc(nativeOverlapped, GCHandleType.Pinned);
+            var signalled = false;
             try
             {
                 var readFinished = true;
@@ -129,7 +130,7 @@ namespace TelreNex.USB
                 SendOutReport(packetData);
 
                 // Waits up to 3 s for the reply to fill the pinned buffer.
-                var signalled = referenceEvent.WaitOne(3000, false);
+                signalled = referenceEvent.WaitOne(3000, false);
 
                 if (signalled)
                 {
@@ -144,6 +145,10 @@ namespace TelreNex.USB
             }
             finally
             {
+                // A read still pending after a timeout or a failed send is cancelled, and its end
+                // awaited, before the driver's buffer and overlapped structure are released.
+                if (!signalled && !_deviceHandle.IsClosed && HidApi.CancelIoEx(_deviceHandle, ref nativeOverlapped))
+                    HidApi.GetOverlappedResult(_deviceHandle, ref nativeOverlapped, out _, true);
                 overlappedHandle.Free();
                 packetHandle.Free();
             }
@@ -180,7 +185,12 @@ namespace TelreNex.USB
                 // Waits up to 2 s for the write to complete.
                 var signalled = referenceEvent.WaitOne(2000, false);
                 if (!signalled)
+                {
+                    // The write is cancelled, and its end awaited, before its buffer is released.
+                    if (HidApi.CancelIoEx(_deviceHandle, ref nativeOverlapped))
+                        HidApi.GetOverlappedResult(_deviceHandle, ref nativeOverlapped, out _, true);
                     throw new DeviceCommsException("Write timeout");
+                }
             }
             finally
             {
@@ -210,7 +220,14 @@ namespace TelreNex.USB
 
         public bool TryConnectToBootloader(TimeSpan fromSeconds, BackgroundWorker backgroundWorker)
         {
-            EnsureDeviceIsOpen();
+            try
+            {
+                EnsureDeviceIsOpen();
+            }
+            catch (DeviceCommsException)
+            {
+                // No device: the handle is left null.
+            }
             if (_deviceHandle != null)
             {
                 backgroundWorker.ReportProgress(0, "Connected");
