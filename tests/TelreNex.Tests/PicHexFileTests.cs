@@ -21,5 +21,9 @@ public class PicHexFileTests
 
         Assert.Equal(new ushort[] { 0x3001, 0x002B, 0x3FFF }, file.GetCodeWords());
         Assert.Equal(new ushort[] { 0x000C, 0x3FFF }, file.GetConfigWords());
+
+        var codeOnly = new PicHexFile();
+        codeOnly.ReadBinary(Encoding.ASCII.GetBytes(":0600000001302B00FF3F67"));
+        Assert.Empty(codeOnly.GetConfigWords());
     }
 }

@@ -20,6 +20,7 @@ class HexBlock
     {
         StartAddress = startAddress;
         EndAddress = endAddress;
+        HighWater = startAddress - 1;
         _data = new ushort[EndAddress - StartAddress];
     }
 
@@ -48,8 +49,7 @@ class HexBlock
             _data[wordAddress - StartAddress] |= (ushort)(data << 8);
         }
 
-        // Starts at 0, so a block whose StartAddress is above any written word gets a negative
-        // length in GetWords and throws.
+        // Starts just below StartAddress, so a block with no word written returns no words.
         HighWater = Math.Max(HighWater, wordAddress);
     }
 
