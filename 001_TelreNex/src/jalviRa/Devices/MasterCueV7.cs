@@ -69,12 +69,13 @@ public class MasterCueV7 : TortaRoDevice
             }
 
             // While in the bootloader, only the STM application is installed and the PIC and
-            // display checks are skipped. The method still returns true, so no further pass checks
-            // the other parts.
+            // display checks are skipped; this counts as work, so the next pass checks the other
+            // parts.
             if (stmVersion.InBootloader)
             {
                 ReportProgress(progress, $"Unit is in bootloader: installing app version {availableStmVersion}");
                 await ReprogramStmApplication(progress, ct);
+                workDone = true;
             }
             else
             {
