@@ -86,8 +86,7 @@ namespace TelreNex
 
         private async Task<bool> TryConnectingToBootloader(StringBuilder sb, CancellationToken ct)
         {
-            // Up to 10 attempts about 500 ms apart; an attempt that connects but finds the
-            // application still running does not wait before the next one.
+            // Up to 10 attempts about 500 ms apart.
             for (var attempt = 0; attempt < 10; attempt++)
             {
                 try
@@ -97,6 +96,7 @@ namespace TelreNex
                         if (itf.IsInBootloader())
                             return true;
                     }
+                    await Task.Delay(500, ct);
                 }
                 catch (Exception)
                 {
@@ -154,8 +154,8 @@ namespace TelreNex
 
         public bool IsConnected(StringBuilder diagnostics)
         {
-            // This interface is never disposed.
-            return CreateInterface(new Progress<ProgressReport>(), diagnostics).IsDeviceConnected();
+            using var itf = CreateInterface(new Progress<ProgressReport>(), diagnostics);
+            return itf.IsDeviceConnected();
         }
 
         public TortaRoBootloaderInterface CreateInterface(IProgress<ProgressReport> progress)
