@@ -2,10 +2,11 @@
 // whose ticks are awaited one at a time, on a fixed schedule from its creation.
 namespace System.Threading;
 
-public sealed class PeriodicTimer
+public sealed class PeriodicTimer : IDisposable
 {
     private readonly TimeSpan _period;
     private DateTime _nextTickAt;
+    private bool _disposed;
 
     public PeriodicTimer(TimeSpan period)
     {
@@ -14,15 +15,19 @@ public sealed class PeriodicTimer
     }
 
     /// <summary>
-    /// True at the next tick. Ticks missed while the caller was busy come at once, one per call, as
-    /// with the framework's timer.
+    /// True at the next tick, false once disposed. Ticks missed while the caller was busy come at
+    /// once, one per call, as with the framework's timer.
     /// </summary>
     public async Task<bool> WaitForNextTickAsync(CancellationToken cancellationToken = default)
     {
+        if (_disposed)
+            return false;
         var wait = _nextTickAt - DateTime.UtcNow;
         if (wait > TimeSpan.Zero)
             await Task.Delay(wait, cancellationToken);
         _nextTickAt += _period;
         return true;
     }
+
+    public void Dispose() => _disposed = true;
 }

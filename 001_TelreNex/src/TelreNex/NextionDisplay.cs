@@ -92,10 +92,13 @@ public class NextionDisplay
                 continue;
             }
 
-            // On a mismatch the scan moves on without retrying the current byte as a new first
-            // character, so an overlapping start such as "DDISPVER" is missed.
+            // A byte that breaks a partial match is tried again as a new first character, so an
+            // overlapping start such as "DDISPVER" is found.
+            if (matchLength == 1)
+            {
+                ofs++;
+            }
             matchLength = 0;
-            ofs++;
         }
 
         return -1;

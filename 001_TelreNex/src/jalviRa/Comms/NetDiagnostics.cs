@@ -45,7 +45,7 @@ public class NetDiagnostics : IDisposable
         // Packet information is needed so each received datagram reports which local address it
         // arrived on.
         _socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.PacketInformation, true);
-        _socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+        _socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         _socket.Bind(new IPEndPoint(IPAddress.Any, _udpPort));
 
         foreach (var localAddress in _localAddresses)
@@ -89,7 +89,7 @@ public class NetDiagnostics : IDisposable
     /// </summary>
     private async Task PollingLoop(CancellationToken ct)
     {
-        PeriodicTimer timer = new PeriodicTimer(TimeSpan.FromSeconds(1));
+        using PeriodicTimer timer = new PeriodicTimer(TimeSpan.FromSeconds(1));
         while (await timer.WaitForNextTickAsync(ct))
         {
             // Exits as soon as cancellation is seen after a tick, before any further sends.

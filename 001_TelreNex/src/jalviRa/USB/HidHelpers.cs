@@ -24,9 +24,8 @@ namespace jalviRa.USB
                 nFlags |= HidApi.DIGCF_PRESENT;
 
             IntPtr DeviceInfoSet = HidApi.SetupDiGetClassDevs(ref g, null, IntPtr.Zero, nFlags);
-            // SetupDiGetClassDevs returns INVALID_HANDLE_VALUE on failure; this compares against
-            // its 32-bit form.
-            if (DeviceInfoSet.ToInt64() == 0xFFFFFFFFL)
+            // SetupDiGetClassDevs returns INVALID_HANDLE_VALUE (-1) on failure.
+            if (DeviceInfoSet == new IntPtr(-1))
                 throw new DeviceCommsException("Couldn't open USB device tree", new Win32Exception(Marshal.GetLastWin32Error()));
             else
                 return DeviceInfoSet;
