@@ -1,9 +1,11 @@
+using System.ComponentModel;
 using System.Net;
 using System.Text;
 using jalviRa;
 using jalviRa.Devices;
 using jalviRa.USB;
 using TelreNex.USB;
+using TelreNex.Utils;
 using Xunit;
 
 namespace TelreNex.Tests;
@@ -119,6 +121,21 @@ public class DeviceTests
     }
 
     [Fact]
+    public async Task AMasterCueV7InItsBootloaderGetsItsApplicationThenItsPicsAndDisplay()
+    {
+        StandInUsb.Plug(0x7008, inBootloader: true);
+        var progress = new ProgressLog();
+
+        await Find().CheckForUpgrades(progress, CancellationToken.None);
+
+        Assert.Contains("Unit is in bootloader: installing app version 47", progress.Texts);
+        Assert.Equal("No upgrades needed", progress.Texts.Last());
+        var versions = Find().ReadVersions();
+        Assert.Equal([0, 0, 14, 14, 14, 14, 14, 0], versions.PicVersions);
+        Assert.Equal(105, versions.DisplayVersion);
+    }
+
+    [Fact]
     public void ConfigurationIsWrittenReadBackAndFactoryReset()
     {
         StandInUsb.Plug(0x7007);
@@ -152,6 +169,12 @@ public class DeviceTests
         Assert.Equal(0, versions.PicVersions[2]);
         Assert.Equal(11, versions.PicVersions[3]);
         Assert.False(unit.InBootloader);
+
+        // The unit has no PIC on Usb4, so the part ID there is not the expected one.
+        using var itf = device.CreateInterface(new ProgressLog());
+        var hex = new PicHexFile();
+        hex.ReadBinary(device.PicCodeImage);
+        Assert.Throws<ProgrammingException>(() => itf.ReprogramPic(Pic.Usb4, hex, CancellationToken.None));
     }
 
     [Theory]
@@ -180,6 +203,27 @@ public class DeviceTests
         ((Microcue3)Find()).SendCue(0x12345678, 2, 17);
 
         Assert.Contains("Cue taken: 7C-78-56-34-00-7B-01-02", unit.Trace);
+    }
+
+    [Fact]
+    public void AnExchangeRetriedAfterAReadTimeoutGetsItsOwnReply()
+    {
+        var unit = StandInUsb.Plug(0x7008);
+        using var itf = Find().CreateInterface(new ProgressLog());
+        unit.RequestsToIgnore = 1;
+
+        Assert.False(itf.ReadStmVersion().InBootloader);
+        Assert.Equal(0, unit.RequestsToIgnore);
+    }
+
+    [Fact]
+    public void TryConnectToBootloaderWithNoUnitSaysNotConnected()
+    {
+        StandInUsb.Plug(0x7008);
+        using var itf = Find().CreateInterface(new ProgressLog());
+        StandInUsb.Unplug();
+
+        Assert.False(itf.TryConnectToBootloader(TimeSpan.FromSeconds(1), new BackgroundWorker { WorkerReportsProgress = true }));
     }
 
     [Fact]
