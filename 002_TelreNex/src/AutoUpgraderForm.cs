@@ -55,6 +55,10 @@ public partial class AutoUpgraderForm : Form
             Clipboard.SetText(nex.Diagnostics);
             MessageBox.Show(nex.Message);
         }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Error checking for updates: " + ex.Message);
+        }
     }
 
     /// <summary>
@@ -148,7 +152,7 @@ public partial class AutoUpgraderForm : Form
     private void configurationButton_Click(object sender, EventArgs e)
     {
         var config = _device.ReadConfiguration();
-        var cfgForm = new ConfigurationForm() { Configuration = config };
+        using var cfgForm = new ConfigurationForm() { Configuration = config };
         var result = cfgForm.ShowDialog();
         // ConfigurationForm edits this same object in place, and it is written back only when the
         // dialog ends with OK.
