@@ -78,7 +78,13 @@ public partial class NextionForm : System.Windows.Forms.Form
 
     private void buttonUploadTft_Click(object sender, EventArgs e)
     {
-        var getFileDialog = new OpenFileDialog()
+        // One upload at a time, since a second would drive the same display alongside it.
+        if (_reprogramTask is { IsCompleted: false })
+        {
+            ReportProgress(new ProgressReport("An upload is already running"));
+            return;
+        }
+        using var getFileDialog = new OpenFileDialog()
         {
             Filter = "TFT Files (*.tft)|*.tft|All Files (*.*)|*.*",
             DefaultExt = "tft"
@@ -105,12 +111,13 @@ public partial class NextionForm : System.Windows.Forms.Form
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
         _traceCts.Cancel();
-        _ifc.Dispose();
         _cts.Cancel();
         // Waits at most one second. A faulted or cancelled task makes Wait throw an
         // AggregateException.
         _reprogramTask?.Wait(1000);
         _reprogramTask = null;
+        // Disposed last, once a running upload has had its second to stop.
+        _ifc.Dispose();
         base.OnFormClosing(e);
     }
 }
