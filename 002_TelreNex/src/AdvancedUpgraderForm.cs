@@ -143,7 +143,9 @@ namespace TelreNex
         private void ConfigurePanels(TortaRoDevice tortaRoDevice)
         {
             // The panels are rebuilt on every version check, so old panels and their handlers are
-            // dropped first.
+            // disposed and dropped first.
+            foreach (var oldPanel in panelHolder.Controls.OfType<ProcessorPanel>().ToList())
+                oldPanel.Dispose();
             panelHolder.Controls.Clear();
 
             // Each upgrade lambda runs against the device found again at click time, not against
@@ -282,28 +284,37 @@ namespace TelreNex
         private async void displayButton_Click(object sender, EventArgs e)
         {
             StringBuilder sb = new();
-            TortaRoDevice dev = DeviceFinder.FindDevice(progress: null, sb);
-
-            if (dev is not MasterCueV7)
+            try
             {
-                MessageBox.Show("Can't connect to MasterCue - check USB");
-                return;
+                TortaRoDevice dev = DeviceFinder.FindDevice(progress: null, sb);
+
+                if (dev is not MasterCueV7)
+                {
+                    MessageBox.Show("Can't connect to MasterCue - check USB");
+                    return;
+                }
+
+                using var _deviceInterface = dev.CreateInterface(progress: new Progress<ProgressReport>());
+
+                using OpenFileDialog ofd = new OpenFileDialog();
+                ofd.Filter = "TFT Files (*.tft)|*.tft|All Files (*.*)|*.*";
+                ofd.DefaultExt = "tft";
+
+                if (ofd.ShowDialog(this) == DialogResult.OK)
+                {
+                    // Kept in a field so closing the form can cancel display programming.
+                    _cts = new CancellationTokenSource();
+                    var t = _reprogramTask = new NextionDisplay(_deviceInterface).Reprogram(ofd.FileName, progress: this.BarProgress(), _cts.Token);
+                    await t;
+                    // The unit is rebooted only after the display transfer has completed.
+                    _deviceInterface.Reboot();
+                }
             }
-
-            var _deviceInterface = dev.CreateInterface(progress: new Progress<ProgressReport>());
-
-            OpenFileDialog ofd = new OpenFileDialog();
-            ofd.Filter = "TFT Files (*.tft)|*.tft|All Files (*.*)|*.*";
-            ofd.DefaultExt = "tft";
-
-            if (ofd.ShowDialog(this) == DialogResult.OK)
+            catch (Exception ex)
             {
-                // Kept in a field so closing the form can cancel display programming.
-                _cts = new CancellationTokenSource();
-                var t = new NextionDisplay(_deviceInterface).Reprogram(ofd.FileName, progress: this.BarProgress(), _cts.Token);
-                await t;
-                // The unit is rebooted only after the display transfer has completed.
-                _deviceInterface.Reboot();
+                MessageBox.Show("There was a problem communicating with the unit - diagnostics are on clipboard");
+                sb.AppendLine(ex.ToString());
+                Clipboard.SetText(sb.ToString());
             }
         }
 
