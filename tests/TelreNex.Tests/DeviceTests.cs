@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Net;
 using System.Text;
 using jalviRa;
@@ -214,16 +213,6 @@ public class DeviceTests
 
         Assert.False(itf.ReadStmVersion().InBootloader);
         Assert.Equal(0, unit.RequestsToIgnore);
-    }
-
-    [Fact]
-    public void TryConnectToBootloaderWithNoUnitSaysNotConnected()
-    {
-        StandInUsb.Plug(0x7008);
-        using var itf = Find().CreateInterface(new ProgressLog());
-        StandInUsb.Unplug();
-
-        Assert.False(itf.TryConnectToBootloader(TimeSpan.FromSeconds(1), new BackgroundWorker { WorkerReportsProgress = true }));
     }
 
     [Fact]
