@@ -15,9 +15,9 @@ namespace jalviRa.USB
         public const UInt32 DIGCF_PRESENT = 0x02;
         public const UInt32 DIGCF_DEVICEINTERFACE = 0x10;
         public const int ERROR_IO_PENDING = 997;
-        private const int ERROR_INVALID_HANDLE = 6;
+        internal const int ERROR_INVALID_HANDLE = 6;
         private const int ERROR_FILE_NOT_FOUND = 2;
-        private const int ERROR_DEVICE_NOT_CONNECTED = 1167;
+        internal const int ERROR_DEVICE_NOT_CONNECTED = 1167;
         private const int ERROR_NOT_FOUND = 1168;
         private const int ERROR_OPERATION_ABORTED = 995;
 

@@ -6,9 +6,6 @@ namespace jalviRa.USB;
 
 public static class StandInUsb
 {
-    private const int ERROR_INVALID_HANDLE = 6;
-    private const int ERROR_DEVICE_NOT_CONNECTED = 1167;
-
     private static readonly object _lock = new object();
     private static readonly Dictionary<IntPtr, OpenHandle> _handles = new Dictionary<IntPtr, OpenHandle>();
     private static readonly HashSet<IntPtr> _abortedEvents = new HashSet<IntPtr>();
@@ -69,8 +66,8 @@ public static class StandInUsb
     {
         open = null;
         if (file.IsInvalid || file.IsClosed || !_handles.TryGetValue(file.DangerousGetHandle(), out open))
-            return ERROR_INVALID_HANDLE;
-        return open.Unit == Unit ? 0 : ERROR_DEVICE_NOT_CONNECTED;
+            return HidApi.ERROR_INVALID_HANDLE;
+        return open.Unit == Unit ? 0 : HidApi.ERROR_DEVICE_NOT_CONNECTED;
     }
 
     /// <summary>
@@ -115,7 +112,7 @@ public static class StandInUsb
             var request = new byte[64];
             Array.Copy(buffer, 1, request, 0, Math.Min(64, length - 1));
             var report = new byte[65];
-            open!.Unit.Process(request).CopyTo(report, 1);
+            open.Unit.Process(request).CopyTo(report, 1);
             if (open.PendingReads.Count == 0)
             {
                 open.WaitingReports.Enqueue(report);
