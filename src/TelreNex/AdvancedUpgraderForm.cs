@@ -105,12 +105,12 @@ namespace TelreNex
                 _lcdDisplayPanel.Enable(!_stmBootloaderRunning);
             }
 
-            bool _isMC3 = device is Microcue3;
+            bool isMC3 = device is Microcue3;
 
             _stmAppPanel.Enabled = true;
-            _stmBootPanel? .Enable(!_stmBootloaderRunning);
-            _usb2Panel?.Enable(!_stmBootloaderRunning && _isMC3);
-            _usb3Panel? .Enable(!_stmBootloaderRunning && _isMC3);
+            _stmBootPanel?.Enable(!_stmBootloaderRunning);
+            _usb2Panel?.Enable(!_stmBootloaderRunning && isMC3);
+            _usb3Panel?.Enable(!_stmBootloaderRunning && isMC3);
 
             if (!_stmBootloaderRunning)
             {
@@ -161,7 +161,7 @@ namespace TelreNex
                                          device => device.Reprogram(ProgrammingTarget.STMBootloader, this.BarProgress(), CancellationToken.None));
             }
 
-            if (tortaRoDevice is MasterCueV7 mcv7)
+            if (tortaRoDevice is MasterCueV7)
             {
                 _lcdDisplayPanel = AddPanel("LCD Display",
                                             device => device.Reprogram(ProgrammingTarget.NextionDisplay, this.BarProgress(), CancellationToken.None));
@@ -294,7 +294,7 @@ namespace TelreNex
                     return;
                 }
 
-                using var _deviceInterface = dev.CreateInterface(progress: new Progress<ProgressReport>());
+                using var deviceInterface = dev.CreateInterface(progress: new Progress<ProgressReport>());
 
                 using OpenFileDialog ofd = new OpenFileDialog();
                 ofd.Filter = "TFT Files (*.tft)|*.tft|All Files (*.*)|*.*";
@@ -304,10 +304,10 @@ namespace TelreNex
                 {
                     // Kept in a field so closing the form can cancel display programming.
                     _cts = new CancellationTokenSource();
-                    var t = _reprogramTask = new NextionDisplay(_deviceInterface).Reprogram(ofd.FileName, progress: this.BarProgress(), _cts.Token);
+                    var t = _reprogramTask = new NextionDisplay(deviceInterface).Reprogram(ofd.FileName, progress: this.BarProgress(), _cts.Token);
                     await t;
                     // The unit is rebooted only after the display transfer has completed.
-                    _deviceInterface.Reboot();
+                    deviceInterface.Reboot();
                 }
             }
             catch (Exception ex)

@@ -65,19 +65,19 @@ public partial class AutoUpgraderForm : Form
     /// With no explicit choice the result is null, which leaves the channel choice to Velopack.
     /// Otherwise false gives "stable" and true gives "beta".
     /// </summary>
-    private string? GetChannelName(bool? explictBeta)
+    private string? GetChannelName(bool? explicitBeta)
     {
-        if (explictBeta is not null)
-            return explictBeta == false ? "stable" : "beta";
+        if (explicitBeta is not null)
+            return explicitBeta == false ? "stable" : "beta";
 
         return null;
     }
 
-    private async Task CheckForAppUpdates(bool? explictBeta = null)
+    private async Task CheckForAppUpdates(bool? explicitBeta = null)
     {
         // Downgrades are allowed only when a channel is named, so a switch from beta to stable can
         // install an older stable release.
-        var mgr = new UpdateManager("https://updates.example/tortaro/", new UpdateOptions() { ExplicitChannel = GetChannelName(explictBeta), AllowVersionDowngrade = explictBeta != null });
+        var mgr = new UpdateManager("https://updates.example/tortaro/", new UpdateOptions() { ExplicitChannel = GetChannelName(explicitBeta), AllowVersionDowngrade = explicitBeta != null });
 
         // check if app is installed
         if (!mgr.IsInstalled)
@@ -168,9 +168,9 @@ public partial class AutoUpgraderForm : Form
             // Any channel other than "beta" is treated as stable, so the button checks the
             // opposite channel.
             if (currentChannel == "beta")
-                await CheckForAppUpdates(explictBeta: false);
+                await CheckForAppUpdates(explicitBeta: false);
             else
-                await CheckForAppUpdates(explictBeta: true);
+                await CheckForAppUpdates(explicitBeta: true);
         }
         catch (Exception ex)
         {

@@ -85,8 +85,8 @@ namespace TelreNex
             switch (target)
             {
                 case ProgrammingTarget.STMApp:
-                    var appReady = await SwitchToBootloader(listProgress, ct);
-                    if (!appReady)
+                    var inBootloader = await SwitchToBootloader(listProgress, ct);
+                    if (!inBootloader)
                     {
                         ReportProgress(listProgress, "Couldn't switch to bootloader");
                         return;

@@ -116,8 +116,8 @@ namespace TelreNex
             switch (target)
             {
                 case ProgrammingTarget.STMApp:
-                    var appReady = await SwitchToBootloader(listProgress, ct);
-                    if (!appReady)
+                    var inBootloader = await SwitchToBootloader(listProgress, ct);
+                    if (!inBootloader)
                     {
                         ReportProgress(listProgress, "Couldn't switch to bootloader");
                         break;
@@ -221,7 +221,7 @@ namespace TelreNex
             BitConverter.GetBytes(handsetId & 0x00FFFFFF).CopyTo(pkt, 1);
             pkt[5] = 0x7B;  // Fixed
             // The ring counter is kept to 4 bits, 0 to 15.
-            pkt[6] = (byte)(ringCounter & 0x0F); // 0000 for a new riing sequqnce 
+            pkt[6] = (byte)(ringCounter & 0x0F); // 0000 for a new ring sequence
             pkt[7] = cueType;
 
             using (var itf = CreateInterface(new Progress<ProgressReport>()))

@@ -18,8 +18,8 @@ public partial class NextionForm : System.Windows.Forms.Form
     {
         InitializeComponent();
         // The device is searched for when the form is built, with no progress reporter.
-        var ifc = DeviceFinder.FindDevice(null, new StringBuilder());
-        _ifc = ifc.CreateInterface(new Progress<ProgressReport>());
+        var device = DeviceFinder.FindDevice(null, new StringBuilder());
+        _ifc = device.CreateInterface(new Progress<ProgressReport>());
     }
 
     protected override void OnLoad(EventArgs e)

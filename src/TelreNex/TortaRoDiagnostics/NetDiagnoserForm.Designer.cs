@@ -38,27 +38,27 @@ partial class NetDiagnoserForm
         lastCueLabel = new System.Windows.Forms.Label();
         consoleText = new System.Windows.Forms.TextBox();
         refreshTimer = new System.Windows.Forms.Timer(components);
-        deviceColumn0 = new System.Windows.Forms.ColumnHeader() { Text = "Serial", Width = 70 };
-        deviceColumn1 = new System.Windows.Forms.ColumnHeader() { Text = "Type", Width = 60 };
-        deviceColumn2 = new System.Windows.Forms.ColumnHeader() { Text = "Short address", Width = 90 };
-        deviceColumn3 = new System.Windows.Forms.ColumnHeader() { Text = "Remote IP", Width = 110 };
-        deviceColumn4 = new System.Windows.Forms.ColumnHeader() { Text = "RSSI", Width = 45 };
-        deviceColumn5 = new System.Windows.Forms.ColumnHeader() { Text = "Last HELLO", Width = 95 };
-        deviceColumn6 = new System.Windows.Forms.ColumnHeader() { Text = "Last cue", Width = 150 };
-        deviceColumn7 = new System.Windows.Forms.ColumnHeader() { Text = "Multicast", Width = 70 };
-        deviceColumn8 = new System.Windows.Forms.ColumnHeader() { Text = "Sending ADDR-SETs", Width = 120 };
-        deviceColumn9 = new System.Windows.Forms.ColumnHeader() { Text = "Unicast", Width = 60 };
-        cueSetColumn0 = new System.Windows.Forms.ColumnHeader() { Text = "Handset", Width = 80 };
-        cueSetColumn1 = new System.Windows.Forms.ColumnHeader() { Text = "Cue type", Width = 80 };
-        cueSetColumn2 = new System.Windows.Forms.ColumnHeader() { Text = "Ring counter", Width = 90 };
-        cueSetColumn3 = new System.Windows.Forms.ColumnHeader() { Text = "Receivers", Width = 80 };
-        cueSetColumn4 = new System.Windows.Forms.ColumnHeader() { Text = "Time", Width = 100 };
+        serialColumn = new System.Windows.Forms.ColumnHeader() { Text = "Serial", Width = 70 };
+        typeColumn = new System.Windows.Forms.ColumnHeader() { Text = "Type", Width = 60 };
+        shortAddressColumn = new System.Windows.Forms.ColumnHeader() { Text = "Short address", Width = 90 };
+        remoteIpColumn = new System.Windows.Forms.ColumnHeader() { Text = "Remote IP", Width = 110 };
+        rssiColumn = new System.Windows.Forms.ColumnHeader() { Text = "RSSI", Width = 45 };
+        lastHelloColumn = new System.Windows.Forms.ColumnHeader() { Text = "Last HELLO", Width = 95 };
+        lastCueColumn = new System.Windows.Forms.ColumnHeader() { Text = "Last cue", Width = 150 };
+        multicastColumn = new System.Windows.Forms.ColumnHeader() { Text = "Multicast", Width = 70 };
+        sendingAddressSetsColumn = new System.Windows.Forms.ColumnHeader() { Text = "Sending ADDR-SETs", Width = 120 };
+        unicastColumn = new System.Windows.Forms.ColumnHeader() { Text = "Unicast", Width = 60 };
+        handsetColumn = new System.Windows.Forms.ColumnHeader() { Text = "Handset", Width = 80 };
+        cueTypeColumn = new System.Windows.Forms.ColumnHeader() { Text = "Cue type", Width = 80 };
+        ringCounterColumn = new System.Windows.Forms.ColumnHeader() { Text = "Ring counter", Width = 90 };
+        receiversColumn = new System.Windows.Forms.ColumnHeader() { Text = "Receivers", Width = 80 };
+        timeColumn = new System.Windows.Forms.ColumnHeader() { Text = "Time", Width = 100 };
         ((System.ComponentModel.ISupportInitialize)shortAddress).BeginInit();
         SuspendLayout();
         // 
         // devicesList
         // 
-        devicesList.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] { deviceColumn0, deviceColumn1, deviceColumn2, deviceColumn3, deviceColumn4, deviceColumn5, deviceColumn6, deviceColumn7, deviceColumn8, deviceColumn9 });
+        devicesList.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] { serialColumn, typeColumn, shortAddressColumn, remoteIpColumn, rssiColumn, lastHelloColumn, lastCueColumn, multicastColumn, sendingAddressSetsColumn, unicastColumn });
         devicesList.FullRowSelect = true;
         devicesList.HideSelection = false;
         devicesList.Location = new System.Drawing.Point(12, 12);
@@ -114,7 +114,7 @@ partial class NetDiagnoserForm
         // 
         // cueSetsList
         // 
-        cueSetsList.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] { cueSetColumn0, cueSetColumn1, cueSetColumn2, cueSetColumn3, cueSetColumn4 });
+        cueSetsList.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] { handsetColumn, cueTypeColumn, ringCounterColumn, receiversColumn, timeColumn });
         cueSetsList.FullRowSelect = true;
         cueSetsList.Location = new System.Drawing.Point(12, 275);
         cueSetsList.Name = "cueSetsList";
@@ -169,19 +169,19 @@ partial class NetDiagnoserForm
     private System.Windows.Forms.Label lastCueLabel;
     private System.Windows.Forms.TextBox consoleText;
     private System.Windows.Forms.Timer refreshTimer;
-    private System.Windows.Forms.ColumnHeader deviceColumn0;
-    private System.Windows.Forms.ColumnHeader deviceColumn1;
-    private System.Windows.Forms.ColumnHeader deviceColumn2;
-    private System.Windows.Forms.ColumnHeader deviceColumn3;
-    private System.Windows.Forms.ColumnHeader deviceColumn4;
-    private System.Windows.Forms.ColumnHeader deviceColumn5;
-    private System.Windows.Forms.ColumnHeader deviceColumn6;
-    private System.Windows.Forms.ColumnHeader deviceColumn7;
-    private System.Windows.Forms.ColumnHeader deviceColumn8;
-    private System.Windows.Forms.ColumnHeader deviceColumn9;
-    private System.Windows.Forms.ColumnHeader cueSetColumn0;
-    private System.Windows.Forms.ColumnHeader cueSetColumn1;
-    private System.Windows.Forms.ColumnHeader cueSetColumn2;
-    private System.Windows.Forms.ColumnHeader cueSetColumn3;
-    private System.Windows.Forms.ColumnHeader cueSetColumn4;
+    private System.Windows.Forms.ColumnHeader serialColumn;
+    private System.Windows.Forms.ColumnHeader typeColumn;
+    private System.Windows.Forms.ColumnHeader shortAddressColumn;
+    private System.Windows.Forms.ColumnHeader remoteIpColumn;
+    private System.Windows.Forms.ColumnHeader rssiColumn;
+    private System.Windows.Forms.ColumnHeader lastHelloColumn;
+    private System.Windows.Forms.ColumnHeader lastCueColumn;
+    private System.Windows.Forms.ColumnHeader multicastColumn;
+    private System.Windows.Forms.ColumnHeader sendingAddressSetsColumn;
+    private System.Windows.Forms.ColumnHeader unicastColumn;
+    private System.Windows.Forms.ColumnHeader handsetColumn;
+    private System.Windows.Forms.ColumnHeader cueTypeColumn;
+    private System.Windows.Forms.ColumnHeader ringCounterColumn;
+    private System.Windows.Forms.ColumnHeader receiversColumn;
+    private System.Windows.Forms.ColumnHeader timeColumn;
 }

@@ -218,7 +218,7 @@ namespace TelreNex.USB
         #region Cruft
 
 
-        public bool TryConnectToBootloader(TimeSpan fromSeconds, BackgroundWorker backgroundWorker)
+        public bool TryConnectToBootloader(TimeSpan timeout, BackgroundWorker backgroundWorker)
         {
             try
             {

@@ -68,10 +68,10 @@ public class NetDiagnostics : IDisposable
 
         // Only the loop that finished first is awaited; the other keeps running until ct is
         // cancelled.
-        var completedFailure = await Task.WhenAny(pollingLoop, receiveLoop);
+        var firstCompleted = await Task.WhenAny(pollingLoop, receiveLoop);
         try
         {
-            await completedFailure;
+            await firstCompleted;
         }
         catch (OperationCanceledException)
         {
@@ -212,9 +212,9 @@ public class NetDiagnostics : IDisposable
                 ifc.NetworkInterfaceType);
             // Only the first IPv4 address of each up Ethernet interface is used; interfaces with
             // none add nothing.
-            var firstIpAddress = ifc.GetIPProperties().UnicastAddresses.Select(ai => ai.Address)
+            var ipv4Addresses = ifc.GetIPProperties().UnicastAddresses.Select(ai => ai.Address)
                 .Where(ai => ai.AddressFamily == AddressFamily.InterNetwork).ToList();
-            _localAddresses.AddRange(firstIpAddress.Take(1));
+            _localAddresses.AddRange(ipv4Addresses.Take(1));
         }
 
         Log.Information("Local addresses {Addresses}", _localAddresses);
