@@ -75,7 +75,7 @@ public class MasterCueUnicastClient : IDisposable
             (byte)((serialNumber >> 16) & 0xFF), (byte)((serialNumber >> 8) & 0xFF), (byte)((serialNumber) & 0xFF), 0x00,
             newAddress
         ];
-        SendPacket(BroadcastShortAddress, deviceType, TortaRoPacketType.AddressAssignment, body);
+        SendPacket(BroadcastShortAddress, deviceType, TortaRoPacketType.SetAddress, body);
         Log.Information("Setting serial {Serial:X6} to short address {Address} on {Endpoint}", serialNumber, newAddress,
             _remoteEndpoint);
     }

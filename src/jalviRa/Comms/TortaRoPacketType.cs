@@ -1,12 +1,11 @@
 namespace jalviRa.Comms;
 
 /// <summary>
-/// Packet type in the fourth header byte. An address assignment is the ADDR-SET packet.
+/// Packet type in the fourth header byte. SetAddress is the ADDR-SET packet.
 /// </summary>
 public enum TortaRoPacketType : byte
 {
     Hello = 1,
     SetAddress = 2,
-    AddressAssignment = SetAddress,
     RFCue = 3
 }
