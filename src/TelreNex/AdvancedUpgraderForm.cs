@@ -114,9 +114,8 @@ namespace TelreNex
 
             if (!_stmBootloaderRunning)
             {
-                // PicVersions index 2 is USB2 and index 3 is USB3.
-                _usb2Panel?.SetExistingText($"Build {versions.PicVersions[2]}");
-                _usb3Panel?.SetExistingText($"Build {versions.PicVersions[3]}");
+                _usb2Panel?.SetExistingText($"Build {versions.PicVersions[(int)Pic.Usb2]}");
+                _usb3Panel?.SetExistingText($"Build {versions.PicVersions[(int)Pic.Usb3]}");
             }
 
             if (!_stmBootloaderRunning)

@@ -169,9 +169,8 @@ namespace TelreNex
                 // queried then.
                 if (!versions.BootloaderRunning)
                 {
-                    // The array slots are indexed by the chip's USB generation, 2 and 3.
-                    versions.PicVersions[2] = itf.ReadPicVersion(Pic.Usb2, CancellationToken.None);
-                    versions.PicVersions[3] = itf.ReadPicVersion(Pic.Usb3, CancellationToken.None);
+                    versions.PicVersions[(int)Pic.Usb2] = itf.ReadPicVersion(Pic.Usb2, CancellationToken.None);
+                    versions.PicVersions[(int)Pic.Usb3] = itf.ReadPicVersion(Pic.Usb3, CancellationToken.None);
                 }
             }
             return versions;

@@ -3,6 +3,7 @@
 // TortaRoBootloaderInterface in the layouts that class reads; versions are computed from what was
 // written, never stored.
 using System.Text;
+using jalviRa.Configuration;
 
 namespace jalviRa.USB;
 
@@ -15,7 +16,7 @@ public class StandInUnit
     private readonly object _lock = new object();
     private readonly byte[] _flash = Enumerable.Repeat((byte)0xFF, FlashSize).ToArray();
     private readonly byte[] _serial = Enumerable.Repeat((byte)0xFF, 8).ToArray();
-    private readonly Dictionary<byte, byte[]> _parameters = new Dictionary<byte, byte[]>();
+    private readonly Dictionary<TlvType, byte[]> _parameters = new Dictionary<TlvType, byte[]>();
     private readonly Dictionary<byte, StandInPic> _pics = new Dictionary<byte, StandInPic>();
     private readonly StringBuilder _trace = new StringBuilder();
     private readonly int _bootloaderLength;
@@ -70,9 +71,9 @@ public class StandInUnit
 
     private void FactoryParameters()
     {
-        _parameters[1] = [192, 168, 1, 50];
-        _parameters[2] = [255, 255, 255, 0];
-        _parameters[3] = [192, 168, 1, 1];
+        _parameters[TlvType.IpAddress] = [192, 168, 1, 50];
+        _parameters[TlvType.IpMask] = [255, 255, 255, 0];
+        _parameters[TlvType.IpGateway] = [192, 168, 1, 1];
     }
 
     private void AddTrace(string line) => _trace.Append(line).Append('\n');
@@ -159,10 +160,10 @@ public class StandInUnit
                 AddTrace($"Serial number set to 0x{Serial:x8}");
                 break;
             case 'G':
-                _parameters.GetValueOrDefault(request[2], [0, 0, 0, 0]).CopyTo(reply, 2);
+                _parameters.GetValueOrDefault((TlvType)request[2], [0, 0, 0, 0]).CopyTo(reply, 2);
                 break;
             case 'P':
-                _parameters[request[2]] = request.Skip(3).Take(4).ToArray();
+                _parameters[(TlvType)request[2]] = request.Skip(3).Take(4).ToArray();
                 AddTrace($"Parameter {request[2]} set");
                 break;
             case 'F':
