@@ -38,7 +38,7 @@ public partial class ConfigurationForm : Form
             return;
 
         var addrText = tb.Text;
-        if (!System.Net.IPAddress.TryParse(addrText, out var ip))
+        if (!IPAddress.TryParse(addrText, out _))
         {
             e.Cancel = true;
             tb.Select(0, addrText.Length);

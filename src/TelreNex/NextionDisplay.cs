@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Text;
 using jalviRa;
 using jalviRa.USB;
@@ -257,7 +256,6 @@ public class NextionDisplay
         {
             int start = blockIndex * BlockLength;
             int length = Math.Min(BlockLength, pageBuffer.Length - start);
-            Stopwatch sw = Stopwatch.StartNew();
 
             // Replies to data blocks are queued so a 0x05 arriving early is still found by
             // WaitForAck.

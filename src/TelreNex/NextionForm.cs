@@ -7,9 +7,9 @@ using TelreNex.USB;
 
 namespace TelreNex;
 
-public partial class NextionForm : System.Windows.Forms.Form
+public partial class NextionForm : Form
 {
-    readonly TelreNex.USB.TortaRoBootloaderInterface _ifc;
+    readonly TortaRoBootloaderInterface _ifc;
     CancellationTokenSource _cts = new CancellationTokenSource();
     readonly CancellationTokenSource _traceCts = new CancellationTokenSource();
     Task? _reprogramTask = null;

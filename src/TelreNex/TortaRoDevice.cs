@@ -277,9 +277,9 @@ namespace TelreNex
             {
                 return new DeviceConfiguration
                 {
-                    IPAddress = new IPAddress((long)itf.GetUIntParameter(TlvType.IpAddress)),
-                    NetMask = new IPAddress((long)itf.GetUIntParameter(TlvType.IpMask)),
-                    DefaultGateway = new IPAddress((long)itf.GetUIntParameter(TlvType.IpGateway))
+                    IPAddress = new IPAddress(itf.GetUIntParameter(TlvType.IpAddress)),
+                    NetMask = new IPAddress(itf.GetUIntParameter(TlvType.IpMask)),
+                    DefaultGateway = new IPAddress(itf.GetUIntParameter(TlvType.IpGateway))
                 };
             }
         }

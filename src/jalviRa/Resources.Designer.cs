@@ -9,7 +9,7 @@ namespace jalviRa
         {
             foreach (var property in typeof(Resources).GetProperties(BindingFlags.Public | BindingFlags.Static))
             {
-                var value = property.GetValue(null);
+                property.GetValue(null);
             }
         }
 

@@ -105,7 +105,7 @@ namespace TelreNex.USB
         public void WriteSerialNumber(ulong serial, CancellationToken ct)
         {
             // The 'S' command byte is prefixed with 0x53 once more by the private RunStmCommand.
-            var response = RunStmCommand((char)0x53, BitConverter.GetBytes(serial), _progress, ct);
+            RunStmCommand('S', BitConverter.GetBytes(serial), _progress, ct);
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ public class MasterCueUnicastClient : IDisposable
     {
         _serialNumber = serialNumber;
         _remoteEndpoint = new IPEndPoint(remoteAddress, 45238);
-        _client = new System.Net.Sockets.UdpClient();
+        _client = new UdpClient();
     }
 
     /// <summary>

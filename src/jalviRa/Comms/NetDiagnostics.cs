@@ -79,8 +79,7 @@ public class NetDiagnostics : IDisposable
         }
         catch (Exception ex)
         {
-            const string message = "Network diagnostic loop failure";
-            Log.Fatal(ex, message);
+            Log.Fatal(ex, "Network diagnostic loop failure");
         }
     }
 
